@@ -123,9 +123,8 @@ namespace ZalneNex.Db
 			catch(Exception err)
 			{
                 PublicFunc.ShowExceptionErr(err, System.Reflection.MethodBase.GetCurrentMethod(), strConnection);
+                return false;
 			}
-			// Open failures are shown to the user but swallowed, so this returns true even when
-			// the connection did not open; callers must check IsOpened.
 			return true;
 		}
 
@@ -151,9 +150,8 @@ namespace ZalneNex.Db
             catch (Exception err)
             {
                 PublicFunc.ShowExceptionErr(err, System.Reflection.MethodBase.GetCurrentMethod(), strConnection);
+                return false;
             }
-            // As with the plain overload, true is returned whether or not Open succeeded; check
-            // IsOpened afterwards.
             return true;
         }
 
