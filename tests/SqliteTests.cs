@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Text;
 using Xunit;
-using ZalneNex.Db;
 
 // 静态帮助函数共用一个实例(m_instance),测试不能并行
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
