@@ -186,7 +186,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand command = m_instanceConnection.CreateCommand();
+                    using SQLiteCommand command = m_instanceConnection.CreateCommand();
                     // Commands on a connection with an open transaction must be enlisted in it,
                     // otherwise SQLite rejects them or runs them outside the transaction.
                     if(IsInTrans)
@@ -231,7 +231,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand command = m_instanceConnection.CreateCommand();
+                    using SQLiteCommand command = m_instanceConnection.CreateCommand();
                     if (IsInTrans)
                         command.Transaction = m_instanceTrans;
                     command.CommandText = strSql;
@@ -272,7 +272,7 @@ namespace ZalneNex.Db
                 {
                     // This path takes no parameters and is not enlisted in m_instanceTrans, so
                     // values must already be in the SQL text.
-                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(strSql, m_instanceConnection);
+                    using SQLiteDataAdapter adapter = new SQLiteDataAdapter(strSql, m_instanceConnection);
                     DataTable table = new DataTable();
                     adapter.Fill(table);
                     return table;
@@ -298,7 +298,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand command = m_instanceConnection.CreateCommand();
+                    using SQLiteCommand command = m_instanceConnection.CreateCommand();
                     if (IsInTrans)
                         command.Transaction = m_instanceTrans;
                     command.CommandText = strSql;

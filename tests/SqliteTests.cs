@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -38,6 +39,12 @@ namespace ZalneNex.Db.Tests
         private long Count()
         {
             return (long)m_db.ExecuteScale("select count(1) from Person");
+        }
+
+        // 数据库文件是否仍被本进程打开(Linux);命令未释放时关闭连接后仍被打开
+        private bool IsFileHeld()
+        {
+            return Directory.GetFiles("/proc/self/fd").Any(strFd => new FileInfo(strFd).LinkTarget == m_strPath);
         }
 
         [Fact]
@@ -79,6 +86,7 @@ namespace ZalneNex.Db.Tests
             Assert.Equal(2L, m_db.ExecuteScale("select count(1) from Person where Name=?", "Z"));
             Assert.Equal(-1, m_db.ExecuteNonQuery("insert into Nowhere values (?)", 1L));
             m_db.CloseDb();
+            Assert.False(IsFileHeld());
             Assert.Equal(0, m_db.ExecuteNonQuery("delete from Person"));
         }
 
@@ -97,6 +105,8 @@ namespace ZalneNex.Db.Tests
                 m_db.Rollback();
             }
             Assert.Equal(0L, Count());
+            m_db.CloseDb();
+            Assert.False(IsFileHeld());
         }
 
         [Fact]
@@ -108,6 +118,8 @@ namespace ZalneNex.Db.Tests
             Assert.Null(m_db.ExecuteForTable("select * from Nowhere"));
             Assert.Equal("B", m_db.ExecuteScale("select Name, Dept from Person where Dept=? order by ID", "y"));
             Assert.Null(m_db.ExecuteScale("select * from Nowhere where ID=?", 1L));
+            m_db.CloseDb();
+            Assert.False(IsFileHeld());
         }
 
         [Fact]
