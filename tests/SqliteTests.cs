@@ -204,8 +204,8 @@ namespace ZalneNex.Db.Tests
         {
             AddPeople();
             m_db.ExecuteNonQuery("insert into Person (Name, Dept) values (?, ?)", "D", "z");
-            DataTable table = Sqlite.GetDistinctValue("Person", "Dept", "ID > 1", "order by Dept desc");
-            Assert.Equal(new object[] { "z", "y", "x" }, new[] { table.Rows[0][0], table.Rows[1][0], table.Rows[2][0] });
+            DataTable table = Sqlite.GetDistinctValue("Person", "Dept", "ID <> 2", "order by Dept desc");
+            Assert.Equal(new object[] { "z", "x" }, table.Rows.Cast<DataRow>().Select(row => row[0]));
             Assert.Equal("C", Sqlite.GetRowValue("Person", "Dept='x'", "order by ID desc")["Name"]);
             Assert.Null(Sqlite.GetRowValue("Person", "Dept='none'", ""));
         }
